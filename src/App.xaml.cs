@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace GasolinePriceWPF
+{
+    public partial class App : Application
+    {
+    }
+}
