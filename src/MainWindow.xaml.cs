@@ -306,7 +306,7 @@ namespace GasolinePriceWPF
 
                 if (!mainHeaders.ContainsKey("Цена"))
                 {
-                    mainSheet.Cell(1, colPrice).Value = "Цена";
+                    headerRow.Cell(colPrice).Value = "Цена";
                     headerRow.Cell(colPrice).Style.Font.SetBold();
                 }
 
