@@ -993,6 +993,7 @@ namespace GasolinePriceWPF
             cbFuelFilter.SelectedIndex = 0;
             txtSearch.Clear();
             FilteredPriceDataCollection = new ObservableCollection<PriceData>(PriceDataCollection);
+            UpdateChart(FilteredPriceDataCollection);
             AddToLog("Фильтр сброшен");
         }
 
