@@ -1481,6 +1481,7 @@ namespace GasolinePriceWPF
 
         private void ClearAllData()
         {
+            _allProcessedRecords.Clear();
             PriceDataCollection.Clear();
             FilteredPriceDataCollection.Clear();
             SeriesCollection.Clear();
