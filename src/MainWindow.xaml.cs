@@ -270,7 +270,7 @@ namespace GasolinePriceWPF
                 }
 
                 // Получение листов
-                var priceSheet = workbook.Worksheets.FirstOrDefault(ws => ws.Name.Equals("Лист1", StringComparison.OrdinalIgnoreCase))
+                var priceSheet = workbook.Worksheets.FirstOrDefault(ws => ws.Name.Equals(Constants.PriceSheetName, StringComparison.OrdinalIgnoreCase))
                     ?? throw new Exception("Не найден лист 'Лист1'.");
 
                 progress?.Report(new ProcessingProgress { Message = "Построение словаря цен...", Percentage = 20 });
@@ -280,7 +280,7 @@ namespace GasolinePriceWPF
                 result.AveragePrices = averagePrices;
 
                 // Обработка основного листа
-                var mainSheet = workbook.Worksheets.FirstOrDefault(ws => ws.Name.Equals("Main Working sheet", StringComparison.OrdinalIgnoreCase))
+                var mainSheet = workbook.Worksheets.FirstOrDefault(ws => ws.Name.Equals(Constants.MainSheetName, StringComparison.OrdinalIgnoreCase))
                     ?? throw new Exception("Не найден лист 'Main Working sheet'.");
 
                 var headerRow = mainSheet.FirstRowUsed()
@@ -291,22 +291,22 @@ namespace GasolinePriceWPF
                 // shows that as an error.
                 var mainHeaders = headerRow.Cells().ToDictionary(c => c.Value.ToString().Trim(), c => c.Address.ColumnNumber);
 
-                if (!mainHeaders.ContainsKey("Дата, время") || !mainHeaders.ContainsKey("Товар") || !mainHeaders.ContainsKey("Количество"))
+                if (!mainHeaders.ContainsKey(Constants.DateColumnName) || !mainHeaders.ContainsKey(Constants.FuelColumnName) || !mainHeaders.ContainsKey(Constants.QuantityColumnName))
                 {
                     throw new Exception("Не найдены все необходимые колонки: 'Дата, время', 'Товар', 'Количество'.");
                 }
 
                 // Создание колонки "Цена"
-                int colDateTime = mainHeaders["Дата, время"];
-                int colProduct = mainHeaders["Товар"];
-                int colQuantity = mainHeaders["Количество"];
+                int colDateTime = mainHeaders[Constants.DateColumnName];
+                int colProduct = mainHeaders[Constants.FuelColumnName];
+                int colQuantity = mainHeaders[Constants.QuantityColumnName];
                 // When there is no "Цена" column, the price goes one column past the rightmost
                 // header. For example, headers in columns 1 to 5 put the prices in column 6.
-                int colPrice = mainHeaders.ContainsKey("Цена") ? mainHeaders["Цена"] : mainHeaders.Values.Max() + 1;
+                int colPrice = mainHeaders.ContainsKey(Constants.PriceColumnName) ? mainHeaders[Constants.PriceColumnName] : mainHeaders.Values.Max() + 1;
 
-                if (!mainHeaders.ContainsKey("Цена"))
+                if (!mainHeaders.ContainsKey(Constants.PriceColumnName))
                 {
-                    headerRow.Cell(colPrice).Value = "Цена";
+                    headerRow.Cell(colPrice).Value = Constants.PriceColumnName;
                     headerRow.Cell(colPrice).Style.Font.SetBold();
                 }
 

@@ -99,18 +99,18 @@ namespace GasolinePriceWPF
             var errors = new List<string>();
 
             // Проверяем наличие обязательных листов
-            if (!workbook.Worksheets.Any(ws => ws.Name.Equals("Лист1", StringComparison.OrdinalIgnoreCase)))
+            if (!workbook.Worksheets.Any(ws => ws.Name.Equals(Constants.PriceSheetName, StringComparison.OrdinalIgnoreCase)))
             {
                 errors.Add("Отсутствует лист 'Лист1' с ценами");
             }
 
-            if (!workbook.Worksheets.Any(ws => ws.Name.Equals("Main Working sheet", StringComparison.OrdinalIgnoreCase)))
+            if (!workbook.Worksheets.Any(ws => ws.Name.Equals(Constants.MainSheetName, StringComparison.OrdinalIgnoreCase)))
             {
                 errors.Add("Отсутствует лист 'Main Working sheet' с данными");
             }
 
             // Проверяем структуру листа цен
-            var priceSheet = workbook.Worksheets.FirstOrDefault(ws => ws.Name.Equals("Лист1", StringComparison.OrdinalIgnoreCase));
+            var priceSheet = workbook.Worksheets.FirstOrDefault(ws => ws.Name.Equals(Constants.PriceSheetName, StringComparison.OrdinalIgnoreCase));
             // The structure checks run only for sheets that were found, so a missing sheet gives
             // one error, not two.
             if (priceSheet != null)
@@ -125,7 +125,7 @@ namespace GasolinePriceWPF
             }
 
             // Проверяем структуру основного листа
-            var mainSheet = workbook.Worksheets.FirstOrDefault(ws => ws.Name.Equals("Main Working sheet", StringComparison.OrdinalIgnoreCase));
+            var mainSheet = workbook.Worksheets.FirstOrDefault(ws => ws.Name.Equals(Constants.MainSheetName, StringComparison.OrdinalIgnoreCase));
             if (mainSheet != null)
             {
                 var rows = mainSheet.RowsUsed().Count();
@@ -285,10 +285,6 @@ namespace GasolinePriceWPF
         public enum LogLevel { Info, Warning, Error }
     }
 
-    /// <summary>
-    /// These sheet names match the literals used in DataValidator, so renaming one requires
-    /// renaming the other.
-    /// </summary>
     public static class Constants
     {
         public const string PriceSheetName = "Лист1";
