@@ -445,7 +445,6 @@ namespace GasolinePriceWPF
                 foreach (var header in priceHeaders)
                 {
                     if (header.Key.Contains("цена", StringComparison.OrdinalIgnoreCase) ||
-                        header.Key.Contains("Цена", StringComparison.OrdinalIgnoreCase) ||
                         header.Key.Contains("стоимость", StringComparison.OrdinalIgnoreCase))
                     {
                         colPriceValue = header.Value;
