@@ -1203,8 +1203,7 @@ namespace GasolinePriceWPF
                 // Any extension other than ".jpg" is written as PNG.
                 if (Path.GetExtension(filePath).ToLower() == ".jpg")
                 {
-                    encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder();
-                    ((System.Windows.Media.Imaging.JpegBitmapEncoder)encoder).QualityLevel = 95;
+                    encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = 95 };
                 }
                 else
                 {
@@ -1550,8 +1549,7 @@ namespace GasolinePriceWPF
 
             var avg = (double)valueList.Average();
             // The work is done in double because Math.Pow has no decimal overload.
-            var variance = valueList.Average(v => Math.Pow((double)v - avg, 2));
-            return variance;
+            return valueList.Average(v => Math.Pow((double)v - avg, 2));
         }
         
         #endregion
